@@ -191,10 +191,7 @@ namespace DorraDex
                             roomEvent.MeetingDisplayName = nd.InnerText;
                             break;
 
-                        // The element name is spelled "AggreedAttendance" here, while Save writes
-                        // "AgreedAttendance", so a file written by Save loses this value when read
-                        // back.
-                        case "AggreedAttendance":
+                        case "AgreedAttendance":
                             roomEvent.AgreedAttendance = Convert.ToInt32(nd.InnerText);
                             break;
 

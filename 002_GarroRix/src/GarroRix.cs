@@ -101,9 +101,9 @@ namespace GarroRix
                 xml = settingsXml;
             }
         }
-        private string wakeOffBatFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Quasatix Technology/Traffic Manager Server/Application/adb/Turn ALL DalvoRix Screens OFF.bat";
-        private string wakeOnBatFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Quasatix Technology/Traffic Manager Server/Application/adb/Turn ALL DalvoRix Screens ON.bat";
-        private string wakeIPsFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Quasatix Technology/Traffic Manager Server/Application/adb/IPs.txt";
+        private string wakeOffBatFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Keywest Technology/Traffic Manager Server/Application/adb/Turn ALL DalvoRix Screens OFF.bat";
+        private string wakeOnBatFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Keywest Technology/Traffic Manager Server/Application/adb/Turn ALL DalvoRix Screens ON.bat";
+        private string wakeIPsFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"/Keywest Technology/Traffic Manager Server/Application/adb/IPs.txt";
         private bool hourCheck = false;
 
         public enum InstallType
@@ -142,7 +142,7 @@ namespace GarroRix
 
         protected override void OnStart(string[] args)
         {
-            ModFunctions.Main();
+            ModFunctions.subSetKeyContainer();
 
             //check for the file
             if (!File.Exists(deviceStructureFilePath))
@@ -229,6 +229,7 @@ namespace GarroRix
                 if (DateTime.Now.Minute == 0 && !hourCheck)
                 {
                     hourCheck = true;
+                    CheckWakeDevices();
                 }
 
                 if (DateTime.Now.Minute == 1)

@@ -30,15 +30,20 @@ namespace GarroRix
 
         public static void Main()
         {
-            // cp must be set before ServiceBase.Run, because encrypt and decrypt build their RSA
-            // provider from it. The machine key store makes one key container shared by all
-            // accounts on the machine.
-            cp.Flags = CspProviderFlags.UseMachineKeyStore;
-            cp.KeyContainerName = "CryptKeyCon";
+            subSetKeyContainer();
                 
             System.ServiceProcess.ServiceBase[] ServicesToRun;
             ServicesToRun = new System.ServiceProcess.ServiceBase[] { new GarroRix() };
             ServiceBase.Run(ServicesToRun);
+        }
+
+        internal static void subSetKeyContainer()
+        {
+            // cp must be set before the service starts, because encrypt and decrypt build their
+            // RSA provider from it. The machine key store makes one key container shared by all
+            // accounts on the machine.
+            cp.Flags = CspProviderFlags.UseMachineKeyStore;
+            cp.KeyContainerName = "CryptKeyCon";
         }
 
         public static string strMD5_Encrypt(string strToHash)
@@ -137,7 +142,7 @@ namespace GarroRix
         {
             // The file is appended to on every call and is created if missing, but the folder must
             // already exist.
-            string logFile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Example Vendor\\Traffic Manager Server\\Application\\Settings\\DalvorixLog.txt";
+            string logFile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Keywest Technology\\Traffic Manager Server\\Application\\Settings\\DalvorixLog.txt";
             using (StreamWriter logger = new StreamWriter(logFile, true))
             {
                 logger.WriteLine(DateTime.Now.ToString() + " | " + strMessage);

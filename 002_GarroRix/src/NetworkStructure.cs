@@ -296,7 +296,9 @@ namespace GarroRix
                         attributes = pdc[readonlyPropertyName].Attributes;
                         auxAttribute = (System.ComponentModel.BrowsableAttribute)attributes[typeof(System.ComponentModel.BrowsableAttribute)];
                         auxType = auxAttribute.GetType();
-                        auxField = auxType.GetField("browsable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                        // Mono keeps the flag in the auto-property's backing field.
+                        auxField = auxType.GetField("browsable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                            ?? auxType.GetField("<Browsable>k__BackingField", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                         auxField.SetValue(auxAttribute, browsableFlag);
                     }
                 }
@@ -533,10 +535,7 @@ namespace GarroRix
                         }
                         else if (nodestr == "name")
                         {
-                            // The name is HTML-encoded at read time, and RecursiveSubdivisionWrite
-                            // encodes it again on write. A name holding an ampersand therefore
-                            // gains one more escape on every load and save round trip.
-                            node.Name = SoapMessages.HtmlEncode(reader.Value);
+                            node.Name = reader.Value;
                         }
                         else if (nodestr == "uid")
                         {

@@ -56,7 +56,7 @@ namespace GarroRix
         {
             try
             {
-                string fullPathToFile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Quasatix Technology\\Traffic Manager Server\\Application\\Settings\\DalvorixSettings.ini";
+                string fullPathToFile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\Keywest Technology\\Traffic Manager Server\\Application\\Settings\\DalvorixSettings.ini";
                 // KeyValue0 selects the branch. Any other value, or a missing key (which reads as
                 // null), skips all three branches, so Days stays "30", ManualOverride stays "0"
                 // and the rest stay empty.

@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+namespace GarroRix.Tests
+{
+    public class ServiceStartTests
+    {
+        private static readonly string[] BasicInstall = { "KeyValue0=BASIC", "KeyValue3=1", "KeyValue7=1234", "KeyValue9=desk@example.com",
+            "KeyValue10=secret", "KeyValue13=Board Room,Hall" };
+
+        [Fact]
+        public void MonoServiceRunsMainWhichStartsTheServiceOnce()
+        {
+            RunningService.Install(BasicInstall);
+            File.Delete("/tmp/garrorix-tests.lock");
+            Process host = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:/tmp/garrorix-tests.lock GarroRix.exe") { UseShellExecute = false });
+            try
+            {
+                string reply = null;
+                for (int attempt = 0; reply == null && attempt < 100 && !host.HasExited; attempt++)
+                {
+                    try
+                    {
+                        reply = RunningService.Post("<GARVATRO:get_room_names><GARVATRO:username>admin</GARVATRO:username></GARVATRO:get_room_names>");
+                    }
+                    catch (WebException)
+                    {
+                        Thread.Sleep(200);
+                    }
+                }
+
+                Assert.Contains("<GARVATRO:roomnames>Board Room,Hall</GARVATRO:roomnames>", reply);
+            }
+            finally
+            {
+                if (!host.HasExited)
+                    host.Kill();
+                host.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void StartMakesTheDeviceStructureReadsSettingsAndEncryptsPasswords()
+        {
+            RunningService.Install(BasicInstall);
+            using (RunningService.Start())
+            {
+                Assert.Contains("<name>InfoZone Server</name>", File.ReadAllText(RunningService.Settings + "DeviceStructure.xml"));
+                Assert.Equal("True", RunningService.Setting("Encrypted"));
+                ModFunctions.TextToDecrypt = RunningService.Setting("LogonPassword");
+                ModFunctions.decrypt();
+                Assert.Equal("secret", ModFunctions.decrypted);
+                Assert.Equal("SWD001", Settings1.Default.nextAvailableDeviceID);
+            }
+        }
+
+        [Fact]
+        public void StartLoadsAndSavesTheDeviceStructureAndTakesTheFirstFreeDeviceID()
+        {
+            RunningService.Install(BasicInstall);
+            RunningService.WriteDevices("Hall@1", "Board Room@1", "Hall@1");
+            File.WriteAllText(RunningService.Settings + "DeviceStructure.xml",
+                File.ReadAllText(RunningService.Settings + "DeviceStructure.xml").Replace("SWD002", "SWD004"));
+            using (RunningService.Start())
+            {
+                string saved = File.ReadAllText(RunningService.Settings + "DeviceStructure.xml");
+                Assert.Contains("<?xml", saved);
+                Assert.Contains("<deviceID>SWD004</deviceID>", saved);
+                Assert.Equal("SWD002", Settings1.Default.nextAvailableDeviceID);
+            }
+        }
+    }
+}
