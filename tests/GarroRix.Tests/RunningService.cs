@@ -26,19 +26,14 @@ namespace GarroRix.Tests
         public const string Web = "/inetpub/wwwroot/tmlive/";
 
         /// <summary>
-        /// Empties the folders that the Windows setup would have made and puts Subrooms.xml in
-        /// place, then writes the settings file through the installer with these Name=Value
+        /// Empties the folders that the Windows setup would have made (with links for the other
+        /// spellings of the web folder's names) and puts Subrooms.xml in place, then writes the settings file through the installer with these Name=Value
         /// parameters.
         /// </summary>
         public static void Install(params string[] parameters)
         {
-            foreach (string folder in new[] { App, Web })
-            {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
-            }
-            foreach (string folder in new[] { Settings, Devices, App + "/adb", Web + "data/DalvoRix", Web + "TNImage" })
-                Directory.CreateDirectory(folder);
+            Process.Start("/bin/sh", "-c \"rm -rf '" + App + "' /inetpub && mkdir -p '" + Settings + "' '" + Devices + "' '" + App + "/adb' " + Web + "data/DalvoRix "
+                + Web + "TNImage && ln -sfn /inetpub /Inetpub && ln -s data " + Web + "Data && ln -s DalvoRix " + Web + "data/Dalvorix\"").WaitForExit();
             File.Copy("Settings/Subrooms.xml", Settings + "Subrooms.xml");
 
             InstallContext context = new InstallContext();
