@@ -9,13 +9,13 @@ using System.Xml.Linq;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
-    public enum AppointmentType { Single, Occurrence, Exception, RecurringMaster }
+    public enum AppointmentType { Single, Occurrence, RecurringMaster }
 
-    public enum SendInvitationsMode { SendToNone, SendOnlyToAll, SendToAllAndSaveCopy }
+    public enum SendInvitationsMode { SendOnlyToAll }
 
     public enum Sensitivity { Normal, Personal, Private, Confidential }
 
-    public enum BasePropertySet { IdOnly, FirstClassProperties }
+    public enum BasePropertySet { IdOnly }
 
     public class PropertyDefinition { }
 
