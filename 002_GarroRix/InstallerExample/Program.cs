@@ -8,9 +8,9 @@ namespace GarroRix
     /// Name=Value arguments into the install context's parameters and runs ProjectInstaller,
     /// which writes DalvorixSettings.ini.
     /// </summary>
-    class InstallerExample
+    public class InstallerExample
     {
-        static void Main(string[] args)
+        public static void Main(string[] args)
         {
             InstallContext context = new InstallContext();
             foreach (string arg in args)

@@ -1,6 +1,4 @@
 using System;
-using System.Collections;
-using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -27,24 +25,25 @@ namespace GarroRix.Tests
 
         /// <summary>
         /// Empties the folders that the Windows setup would have made (with links for the other
-        /// spellings of the web folder's names) and puts Subrooms.xml in place, then writes the settings file through the installer with these Name=Value
-        /// parameters.
+        /// spellings of the web folder's names) and puts Subrooms.xml in place, then writes the
+        /// settings file through the installer example with these Name=Value parameters.
         /// </summary>
         public static void Install(params string[] parameters)
         {
             Process.Start("/bin/sh", "-c \"rm -rf '" + App + "' /inetpub && mkdir -p '" + Settings + "' '" + Devices + "' '" + App + "/adb' " + Web + "data/DalvoRix "
                 + Web + "TNImage && ln -sfn /inetpub /Inetpub && ln -s data " + Web + "Data && ln -s DalvoRix " + Web + "data/Dalvorix\"").WaitForExit();
             File.Copy("Settings/Subrooms.xml", Settings + "Subrooms.xml");
+            InstallerExample.Main(parameters);
+        }
 
-            InstallContext context = new InstallContext();
-            foreach (string parameter in parameters)
-            {
-                string[] pair = parameter.Split(new[] { '=' }, 2);
-                context.Parameters[pair[0]] = pair[1];
-            }
-            ProjectInstaller installer = new ProjectInstaller();
-            installer.Context = context;
-            installer.Install(new Hashtable());
+        /// <summary>
+        /// A BASIC install of property 1 with the rooms Board Room and Hall, help desk mail through
+        /// an SMTP server on this machine.
+        /// </summary>
+        public static void InstallBasic()
+        {
+            Install("KeyValue0=BASIC", "KeyValue3=1", "KeyValue5=help@example.com", "KeyValue7=1234", "KeyValue8=127.0.0.1",
+                "KeyValue9=desk@example.com", "KeyValue10=secret", "KeyValue11=25", "KeyValue13=Board Room,Hall");
         }
 
         public static void SetSetting(string key, string value)

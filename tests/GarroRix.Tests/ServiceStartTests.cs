@@ -8,13 +8,10 @@ namespace GarroRix.Tests
 {
     public class ServiceStartTests
     {
-        private static readonly string[] BasicInstall = { "KeyValue0=BASIC", "KeyValue3=1", "KeyValue7=1234", "KeyValue9=desk@example.com",
-            "KeyValue10=secret", "KeyValue13=Board Room,Hall" };
-
         [Fact]
         public void MonoServiceRunsMainWhichStartsTheServiceOnce()
         {
-            RunningService.Install(BasicInstall);
+            RunningService.InstallBasic();
             File.Delete("/tmp/garrorix-tests.lock");
             Process host = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:/tmp/garrorix-tests.lock GarroRix.exe") { UseShellExecute = false });
             try
@@ -45,7 +42,7 @@ namespace GarroRix.Tests
         [Fact]
         public void StartMakesTheDeviceStructureReadsSettingsAndEncryptsPasswords()
         {
-            RunningService.Install(BasicInstall);
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Contains("<name>InfoZone Server</name>", File.ReadAllText(RunningService.Settings + "DeviceStructure.xml"));
@@ -60,7 +57,7 @@ namespace GarroRix.Tests
         [Fact]
         public void StartLoadsAndSavesTheDeviceStructureAndTakesTheFirstFreeDeviceID()
         {
-            RunningService.Install(BasicInstall);
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1", "Board Room@1", "Hall@1");
             File.WriteAllText(RunningService.Settings + "DeviceStructure.xml",
                 File.ReadAllText(RunningService.Settings + "DeviceStructure.xml").Replace("SWD002", "SWD004"));

@@ -13,13 +13,7 @@ namespace GarroRix.Tests
     /// </summary>
     public class SoapTests
     {
-        private static string Tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
-
-        private static void InstallBasic()
-        {
-            RunningService.Install("KeyValue0=BASIC", "KeyValue3=1", "KeyValue5=help@example.com", "KeyValue7=1234", "KeyValue8=127.0.0.1",
-                "KeyValue9=desk@example.com", "KeyValue10=secret", "KeyValue11=25", "KeyValue13=Board Room,Hall");
-        }
+        private static readonly string Tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
 
         private static string Hex(byte[] hash, string format)
         {
@@ -32,7 +26,7 @@ namespace GarroRix.Tests
         [Fact]
         public void AuthenticatePinAcceptsTheHashOfPasswordPinAndChallengeOnly()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 ModFunctions.TextToEncrypt = "pw";
@@ -66,7 +60,7 @@ namespace GarroRix.Tests
         [Fact]
         public void RegisterDoorCardListsRoomsThenRegistersDevicesInKnownRoomsOfThisProperty()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Contains("<GARVATRO:rooms><GARVATRO:room><GARVATRO:roomname>Board Room</GARVATRO:roomname><GARVATRO:roomID>Board Room@1</GARVATRO:roomID>"
@@ -88,7 +82,7 @@ namespace GarroRix.Tests
         [Fact]
         public void RequestHelpMailsTheHelpDeskNamingTheRoom()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.SetSetting("SSL", "false");
             using (SmtpServer smtp = new SmtpServer())
             using (RunningService.Start())
@@ -113,7 +107,7 @@ namespace GarroRix.Tests
         [Fact]
         public void AddEventMergesTheEventIntoThePropertyFileAndRefusesAnOverlap()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.SaveEvents(RunningService.Settings + "1.xml");
             using (RunningService.Start())
             {
@@ -138,7 +132,7 @@ namespace GarroRix.Tests
         [Fact]
         public void GetUpdateSendsSettingsAndTheRoomsEventsAndAssignsAUid()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1");
             DateTime start = DateTime.Today.AddDays(1).AddHours(9);
             RunningService.SaveEvents(RunningService.Settings + "1.xml", RunningService.Event("Hall@1", start, "E1"), RunningService.Event("Board Room@1", start, "E2"));
@@ -160,7 +154,7 @@ namespace GarroRix.Tests
         [Fact]
         public void GetUpdateTellsAnUnknownUidOrDeviceToReset()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1");
             RunningService.SaveEvents(RunningService.Settings + "1.xml");
             using (RunningService.Start())
@@ -174,7 +168,7 @@ namespace GarroRix.Tests
         [Fact]
         public void GetNetworkStructureAnswersTheDeviceTree()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1");
             using (RunningService.Start())
             {
@@ -191,7 +185,7 @@ namespace GarroRix.Tests
         [Fact]
         public void GetRoomNamesListsTheSettingsRoomsInOrder()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Equal("Board Room,Hall", RoomNames(RunningService.Post("<GARVATRO:get_room_names><GARVATRO:username>admin</GARVATRO:username></GARVATRO:get_room_names>")));
@@ -201,7 +195,7 @@ namespace GarroRix.Tests
         [Fact]
         public void EditRoomNamesRenamesARoomInTheSettings()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Equal("Atrium,Board Room", RoomNames(RunningService.Post("<GARVATRO:edit_room_names><GARVATRO:room><GARVATRO:previousname>Hall</GARVATRO:previousname>"
@@ -213,7 +207,7 @@ namespace GarroRix.Tests
         [Fact]
         public void DeleteRoomNamesRemovesTheRoomAndItsComma()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Equal("Board Room", RoomNames(RunningService.Post("<GARVATRO:delete_room_names><GARVATRO:room>Hall</GARVATRO:room></GARVATRO:delete_room_names>")));
@@ -224,7 +218,7 @@ namespace GarroRix.Tests
         [Fact]
         public void AddRoomNamesAppendsTheRoom()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 Assert.Equal("Board Room,Hall,Lobby", RoomNames(RunningService.Post("<GARVATRO:add_room_names><GARVATRO:room>Lobby</GARVATRO:room></GARVATRO:add_room_names>")));
@@ -240,7 +234,7 @@ namespace GarroRix.Tests
         [Fact]
         public void GetFileContentsAnswersFilesInSettingsOnly()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             File.WriteAllText(RunningService.App + "/secret.txt", "top secret");
             File.WriteAllText(RunningService.Settings + "notes.txt", "plain notes");
             using (RunningService.Start())
@@ -254,7 +248,7 @@ namespace GarroRix.Tests
         [Fact]
         public void DeleteDoorCardRemovesTheDeviceEvenWithMarkupInItsName()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1", "Board Room@1");
             string structure = RunningService.Settings + "DeviceStructure.xml";
             File.WriteAllText(structure, File.ReadAllText(structure).Replace("<name>SWD001</name>", "<name>A &amp; B</name>"));
@@ -274,7 +268,7 @@ namespace GarroRix.Tests
         [Fact]
         public void ServiceStatusAndControllerAnswerWithTheServiceManagersError()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 string notImplemented = "Failure: " + new NotImplementedException().Message;

@@ -13,16 +13,10 @@ namespace GarroRix.Tests
     /// </summary>
     public class TimerTests
     {
-        private static void InstallBasic()
-        {
-            RunningService.Install("KeyValue0=BASIC", "KeyValue3=1", "KeyValue5=help@example.com", "KeyValue7=1234", "KeyValue8=127.0.0.1",
-                "KeyValue9=desk@example.com", "KeyValue10=secret", "KeyValue11=25", "KeyValue13=Board Room,Hall");
-        }
-
         [Fact]
         public void RoutineDeviceUpdatesDropsExpiredEventsUpdatesDevicesWritesStatusAndNotifiesOverdueDevices()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.SetSetting("SSL", "false");
             RunningService.WriteDevices("Hall@1");
             File.WriteAllText(RunningService.Devices + "SWD001/Settings.xml", "<GARVATRO:DoorCardSettings xmlns:GARVATRO=\"http://www.quasatixtechnology.com\">"
@@ -51,7 +45,7 @@ namespace GarroRix.Tests
         [Fact]
         public void FileSyncAtSecondFiveCopiesCapturesDataSubroomsAndMergesCustomEvents()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1");
             File.WriteAllText(RunningService.Devices + "SWD001/SWD001.jpg", "jpeg");
             RunningService.SaveEvents(RunningService.Settings + "1.xml");
@@ -76,7 +70,7 @@ namespace GarroRix.Tests
         [Fact]
         public void NssFileIsWrittenForBasicAtTheFrequency()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.SetSetting("Frequency", "0");
             RunningService.SetSetting("NSSFile", "/tmp/garrorix-tests-out.nss");
             RunningService.WriteDevices("Hall@1");
@@ -127,7 +121,7 @@ namespace GarroRix.Tests
         [Fact]
         public void WakeScheduleRunsTheOnAndOffScriptsForTheDevicesOfThisHour()
         {
-            InstallBasic();
+            RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1", "Board Room@1");
             string hour = (DateTime.Now.Hour - 1).ToString();
             string structure = RunningService.Settings + "DeviceStructure.xml";
