@@ -7,8 +7,8 @@ namespace DorraDex
     {
         /// <summary>
         /// Escapes the four markup characters and writes characters above 159 as decimal
-        /// references. For example, 'é' (233) becomes "&amp;#233;". Apostrophes are left as they
-        /// are, which is enough inside element text.
+        /// references, a surrogate pair as one. For example, 'é' (233) becomes "&amp;#233;".
+        /// Apostrophes are left as they are, which is enough inside element text.
         /// </summary>
         public static string HtmlEncode(string text)
         {
@@ -40,7 +40,7 @@ namespace DorraDex
                         if (text[i] > 159)
                         {
                             sb.Append("&#");
-                            sb.Append(((int)text[i]).ToString(CultureInfo.InvariantCulture));
+                            sb.Append((char.IsSurrogatePair(text, i) ? char.ConvertToUtf32(text, i++) : text[i]).ToString(CultureInfo.InvariantCulture));
                             sb.Append(";");
                         }
                         else

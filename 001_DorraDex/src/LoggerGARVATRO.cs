@@ -76,7 +76,7 @@ namespace DorraDex
                 {
                     // Reads the file line number from the top frame; without debug symbols this is
                     // 0.
-                    int errLine = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+                    int errLine = new System.Diagnostics.StackTrace(ex, true).GetFrame(0)?.GetFileLineNumber() ?? 0;
                     eventLog.WriteEntry("Exception thrown at: " + errLine.ToString() + ".  " + ex.Message + "\n\n" + ex.ToString() + "\n\n" + ex.StackTrace, EventLogEntryType.Error);
                 }
             }
@@ -95,7 +95,7 @@ namespace DorraDex
             {
                 if (eventLog != null)
                 {
-                    int errLine = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+                    int errLine = new System.Diagnostics.StackTrace(ex, true).GetFrame(0)?.GetFileLineNumber() ?? 0;
                     eventLog.WriteEntry("Exception thrown at: " + errLine.ToString() + ".  " + precursorMsg + " | " + ex.Message + "\n\n" + ex.StackTrace, EventLogEntryType.Error);
                 }
 

@@ -481,7 +481,7 @@ namespace GarroRix
                     }
                 }
             }
-            if (tempRE.RoomEvents.Count > 0)
+            if (tempRE.RoomEvents.Count > 0 || RE.RoomEvents.Count > 0)
             {
                 tempRE.Save(strDataFile);
             }
@@ -632,10 +632,11 @@ namespace GarroRix
            
         public void ListenerCallback(IAsyncResult result)
         {
+            HttpListenerContext context = null;
             try
             {
                 HttpListener listener = (HttpListener)result.AsyncState;
-                HttpListenerContext context = listener.EndGetContext(result);
+                context = listener.EndGetContext(result);
 
                 HttpListenerRequest request = context.Request;
                 XmlDocument document = new XmlDocument();
@@ -657,6 +658,7 @@ namespace GarroRix
             catch (Exception ex)
             {
                 logger.LogException(ex);
+                context?.Response.Abort();
             }
                              
         }
@@ -680,6 +682,7 @@ namespace GarroRix
                                 {
                                     byte[] r = new byte[10];
                                     System.Security.Cryptography.RandomNumberGenerator.Create().GetNonZeroBytes(r);
+                                    strRandom = string.Empty;
                                     for (int x = 0; x <= 9; x++)
                                     {
                                         strRandom += r[x].ToString();
@@ -937,6 +940,10 @@ namespace GarroRix
                         return DuplicateeServerResponse;
                     }
                     subAddNewEvent(fileNameNode);
+                    if (!blnValidMeetingName)
+                    {
+                        return SoapMessages.AddEventResponseMessage(uservalue, hash, "Failure: The event name is not allowed");
+                    }
                     string strPropertyXML = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Keywest Technology\Traffic Manager Server\Application\Settings\" + PropertyID + ".xml";
                     subMergeCustomEvents(strPropertyXML);
                     string serverResponse = SoapMessages.AddEventResponseMessage(uservalue, hash, "success");
@@ -1205,7 +1212,7 @@ namespace GarroRix
                             }
                         }
 
-                        strIniValue = ModFunctions.ReplaceFirstInstance(strIniValue, strPreviousValue, strUpdatedValue); 
+                        strIniValue = ModFunctions.ReplaceFirstInstance("," + strIniValue + ",", "," + strPreviousValue + ",", "," + strUpdatedValue + ",").Trim(',');
                     }
 
                     ini.IniWriteValue("Settings", "Rooms", strIniValue);
@@ -1252,7 +1259,7 @@ namespace GarroRix
                                 if (theItem == "GARVATRO:room")
                                 {
                                     strNewValue = node.ChildNodes[j].FirstChild.Value;
-                                    strIniValue = strIniValue.Replace(strNewValue, string.Empty);
+                                    strIniValue = ("," + strIniValue + ",").Replace("," + strNewValue + ",", ",").Trim(',');
                                     strIniValue = strIniValue.Replace(",,", ",");
                                     if (strIniValue.EndsWith(","))
                                     {
@@ -1366,6 +1373,10 @@ namespace GarroRix
 
                     if (!string.IsNullOrEmpty(uservalue))
                     {
+                        if (!blnVerified(document.GetElementsByTagName("GARVATRO:username")[0].InnerText, document.GetElementsByTagName("GARVATRO:hash")[0].InnerText, "status"))
+                        {
+                            return SoapMessages.RequestServiceControllerResponseMessage("failure");
+                        }
                         String result = String.Empty;
                         switch (uservalue)
                         {
@@ -1465,6 +1476,10 @@ namespace GarroRix
                 {
                     XmlNodeList fileNameContents = document.GetElementsByTagName("GARVATRO:deviceid");
                     string deviceId = fileNameContents[0].InnerText;
+                    if (!blnVerified(document.GetElementsByTagName("GARVATRO:username")[0].InnerText, document.GetElementsByTagName("GARVATRO:hash")[0].InnerText, "status"))
+                    {
+                        return SoapMessages.DeleteDoorCardResponseMessage("false");
+                    }
 
                     NetworkStructure.Node node = networkStructure.GetNodeByDeviceId(deviceId);
                     networkStructure.DeleteNode(node.Name, deviceStructureFilePath);
@@ -1863,6 +1878,10 @@ namespace GarroRix
                         }
                     }
                 }
+                else
+                {
+                    throw;
+                }
             }
             return container;
         }
@@ -2154,7 +2173,7 @@ namespace GarroRix
                     allrooms += entry.Value.Address + ",";
                     if (testRoomId.Address == entry.Value.Address)
                     {
-                        return true;
+                        return blnVerified(strUser, strHash, strType);
                     }
                }
                logger.LogError("Service1.cs::blnVerified().  |  Room Not Found: '" + strRoomID + "' using address: '" + testRoomId.Address + "' ALL ROOMS: " + RoomIDs.Count + " " + allrooms);
@@ -2532,7 +2551,7 @@ namespace GarroRix
                     ini.IniWriteValue("Settings", "Encrypted", "True");
 
                     string LogonUserName = ini.IniReadValue("Settings", "LogonUserName");
-                    if (!string.IsNullOrEmpty(LogonUserName) || (LogonUserName != "(none)"))
+                    if (!string.IsNullOrEmpty(LogonUserName) && (LogonUserName != "(none)"))
                     {
                         ModFunctions.TextToEncrypt = ini.IniReadValue("Settings", "LogonPassword");
                         ModFunctions.encrypt();

@@ -95,8 +95,11 @@ namespace GarroRix
             xmlDoc.XmlResolver = null;
             xmlDoc.LoadXml(xml);
 
+            XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
+            ns.AddNamespace("SOAP", "http://www.w3.org/2001/12/soap-envelope");
+            ns.AddNamespace("GARVATRO", "http://www.quasatixtechnology.com");
             xPathTestResult = "SOAP:Envelope/SOAP:Body/GARVATRO:authenticate_response/GARVATRO:status";
-            strTestResult = (xmlDoc.SelectSingleNode(xPathTestResult)).ToString();
+            strTestResult = (xmlDoc.SelectSingleNode(xPathTestResult, ns)).InnerText;
             return strTestResult;
         }
 
@@ -107,8 +110,7 @@ namespace GarroRix
                 RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cp);
                 textbytes = encoder.GetBytes(TextToEncrypt.ToCharArray());
                 // true selects OAEP padding, and decrypt must use the same setting. Any failure,
-                // such as text too long for the key, is only logged, and encrypted keeps its
-                // previous value.
+                // such as text too long for the key, is logged and leaves encrypted null.
                 encryptedtextbytes = rsa.Encrypt(textbytes, true);
                 encrypted = Convert.ToBase64String(encryptedtextbytes);
                 rsa.Clear();
@@ -116,6 +118,7 @@ namespace GarroRix
             catch (Exception excep)
             {
                 logger.LogException(excep);
+                encrypted = null;
             }
         }
         public static void decrypt()
@@ -124,8 +127,8 @@ namespace GarroRix
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cp);
             try
             {
-                // On any failure, decrypted keeps its previous value, so only the log shows that
-                // the call failed.
+                // On any failure, decrypted is left null, so no caller takes an earlier call's
+                // plaintext.
                 encryptedtextbytes = Convert.FromBase64String(TextToDecrypt);
                 textbytes = rsa.Decrypt(encryptedtextbytes, true);
                 decrypted = encoder.GetString(textbytes);
@@ -134,6 +137,7 @@ namespace GarroRix
             catch (Exception excep)
             {
                 logger.LogException(excep);
+                decrypted = null;
             }
 
         }

@@ -804,9 +804,7 @@ namespace GarroRix
 
 
 
-                // The division match ignores case, but the match in the else branch below compares
-                // case-sensitively. If a property ID differs only in case, the check finds the
-                // division while the query finds none, so nothing is added.
+                // The division match ignores case, as does the match in the else branch below.
                 bool divisionExists = blnDivisionExists(newNode.PropertyID, xDoc);
 
                 if (!divisionExists)
@@ -842,21 +840,18 @@ namespace GarroRix
                     //Step 1. Get root element with a matching PropertyID
                     IEnumerable<XElement> bigsiblings =
                         from div in xDoc.Descendants("division")
-                        where (string)div.Element("propertyID") == newNode.PropertyID
+                        where ((string)div.Element("propertyID")).ToLower() == newNode.PropertyID.ToLower()
                         select div.Parent;
 
                     //Step 2. Create XML from the passed node
                     foreach (XElement sib in bigsiblings)
                     {
-                        // This is the element that holds the matching division's subdivision. The
-                        // device is added to its first child subdivision, so it goes under that
-                        // parent's first subdivision and not necessarily under the matching
-                        // division itself.
+                        // This is the matching division's subdivision, which takes the device.
                         XElement parent;
-                        parent = sib.Parent;
+                        parent = sib;
 
                         //Step 3. Add child subdivision to the newly added subdivision
-                        parent.Element("subdivision").Add(
+                        parent.Add(
                                 new XElement("subdivision", new XElement("name", newNode.Name),
                                                             new XElement("device", new XElement("address", newNode.Address)),
                                                             new XElement("deviceID", newNode.DeviceID),

@@ -45,10 +45,10 @@ namespace GarroRix
         [SecurityPermission(SecurityAction.Demand)]
         public override void Install(IDictionary savedState)
         {
-            base.Install(savedState);
-            // The base install registers the service before the settings file is written.
-            // AfterInstall then starts it, so the service's first start finds the new file.
+            // The settings file is written before the base install registers the service and
+            // raises AfterInstall, which starts it, so the service's first start finds the new file.
             WriteFile("Install");
+            base.Install(savedState);
         }
 
         [SecurityPermission(SecurityAction.Demand)]
@@ -193,9 +193,9 @@ namespace GarroRix
             catch (Exception ex)
             {
                 // Any failure here, including a missing Settings folder (StreamWriter does not
-                // create directories), is logged and swallowed. The install goes on and the
-                // service is started regardless.
+                // create directories), is logged where it can be and fails the install.
                 ModFunctions.subSaveLog("An error occurred during WriteFile: " + ex.Message);
+                throw;
             }
         }
 

@@ -120,8 +120,8 @@ namespace GarroRix
 			// capacity.
 			StringBuilder result = new StringBuilder(text.Length);
 			int l = text.Length;
-			// The loop indexes UTF-16 code units, so a character outside the Basic Multilingual
-			// Plane comes out as two references, one per surrogate.
+			// The loop indexes UTF-16 code units; a surrogate pair, a character outside the Basic
+			// Multilingual Plane, is taken whole and comes out as one reference.
 			for (int i = 0; i != l; i++) 
 			{
 				// Only '<', '>', '"' and '&' are replaced; an apostrophe is copied as is, so
@@ -150,7 +150,7 @@ namespace GarroRix
 							result.Append("&#");
 							// Invariant culture keeps the code point in plain ASCII digits
 							// whatever the service's regional settings.
-							result.Append(((int)text[i]).ToString(System.Globalization.CultureInfo.InvariantCulture));
+							result.Append((char.IsSurrogatePair(text, i) ? char.ConvertToUtf32(text, i++) : text[i]).ToString(System.Globalization.CultureInfo.InvariantCulture));
 							result.Append(";");
 						} else
 						{

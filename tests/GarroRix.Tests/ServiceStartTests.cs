@@ -50,6 +50,12 @@ namespace GarroRix.Tests
                 ModFunctions.TextToDecrypt = RunningService.Setting("LogonPassword");
                 ModFunctions.decrypt();
                 Assert.Equal("secret", ModFunctions.decrypted);
+                ModFunctions.TextToDecrypt = "AAAA";
+                ModFunctions.decrypt();
+                Assert.Null(ModFunctions.decrypted);
+                ModFunctions.TextToEncrypt = new string('x', 200);
+                ModFunctions.encrypt();
+                Assert.Null(ModFunctions.encrypted);
                 Assert.Equal("SWD001", Settings1.Default.nextAvailableDeviceID);
             }
         }

@@ -23,25 +23,43 @@ namespace GarroRix.Tests
             return hex.ToString();
         }
 
+        private static string Md5(string text)
+        {
+            return Hex(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text)), "x2");
+        }
+
+        /// <summary>
+        /// Writes Userlogin.ini with the user admin and the password pw, as the web front-end
+        /// does, and asks for a challenge as a door card does.
+        /// </summary>
+        private static string Authenticate()
+        {
+            ModFunctions.TextToEncrypt = "pw";
+            ModFunctions.encrypt();
+            File.WriteAllText(RunningService.Web + "data/Userlogin.ini", "USERNAME=admin\nUSERPWD=" + ModFunctions.encrypted + "\n");
+            string challenge = ModFunctions.ParseChallenge(RunningService.Post("<GARVATRO:authenticate><GARVATRO:username>admin</GARVATRO:username></GARVATRO:authenticate>"));
+            Assert.Matches("^[0-9a-f]{32}$", challenge);
+            return challenge;
+        }
+
+        /// <summary>
+        /// The hash a door card sends with its other requests after authenticate.
+        /// </summary>
+        private static string Hash()
+        {
+            return Hex(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(Md5("pw") + Authenticate())), "x2");
+        }
+
         [Fact]
         public void AuthenticatePinAcceptsTheHashOfPasswordPinAndChallengeOnly()
         {
             RunningService.InstallBasic();
             using (RunningService.Start())
             {
-                ModFunctions.TextToEncrypt = "pw";
-                ModFunctions.encrypt();
-                File.WriteAllText(RunningService.Web + "data/Userlogin.ini", "USERNAME=admin\nUSERPWD=" + ModFunctions.encrypted + "\n");
-
-                string reply = RunningService.Post("<GARVATRO:authenticate><GARVATRO:username>admin</GARVATRO:username></GARVATRO:authenticate>");
-                string challenge = Regex.Match(reply, "<GARVATRO:status>([0-9a-f]{32})</GARVATRO:status>").Groups[1].Value;
-                Assert.NotEmpty(challenge);
-
+                string challenge = Authenticate();
                 Func<string, string> pinRequest = pin =>
                 {
-                    MD5 md5 = MD5.Create();
-                    string hash = Hex(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(Hex(md5.ComputeHash(Encoding.ASCII.GetBytes("pw")), "x2")
-                        + Hex(md5.ComputeHash(Encoding.ASCII.GetBytes(pin)), "x2") + challenge)), "X2");
+                    string hash = Hex(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(Md5("pw") + Md5(pin) + challenge)), "X2");
                     return RunningService.Post("<GARVATRO:authenticate_pin><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>" + hash
                         + "</GARVATRO:hash><GARVATRO:deviceid>SWD001</GARVATRO:deviceid></GARVATRO:authenticate_pin>");
                 };
@@ -50,9 +68,9 @@ namespace GarroRix.Tests
             }
         }
 
-        private static string Register(string property, string room)
+        private static string Register(string property, string room, string hash = "h")
         {
-            return RunningService.Post("<GARVATRO:register_door_card><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>h</GARVATRO:hash>"
+            return RunningService.Post("<GARVATRO:register_door_card><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>" + hash + "</GARVATRO:hash>"
                 + "<GARVATRO:address>10.0.0.9</GARVATRO:address><GARVATRO:propertyid>" + property + "</GARVATRO:propertyid><GARVATRO:roomid>"
                 + room + "</GARVATRO:roomid></GARVATRO:register_door_card>");
         }
@@ -67,15 +85,34 @@ namespace GarroRix.Tests
                     + "</GARVATRO:room><GARVATRO:room><GARVATRO:roomname>Hall</GARVATRO:roomname>", Register("1", ""));
                 Assert.Contains("<GARVATRO:rooms></GARVATRO:rooms>", Register("2", ""));
 
-                Assert.Contains("<GARVATRO:status>success</GARVATRO:status><GARVATRO:deviceid>SWD001</GARVATRO:deviceid>", Register("1", "Hall@1"));
-                Assert.Contains("<GARVATRO:deviceid>SWD002</GARVATRO:deviceid>", Register("1", "Board Room@1"));
-                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", Register("1", "Cellar@1"));
-                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", Register("2", "Hall@1"));
+                string hash = Hash();
+                Assert.Contains("<GARVATRO:status>success</GARVATRO:status><GARVATRO:deviceid>SWD001</GARVATRO:deviceid>", Register("1", "Hall@1", hash));
+                Assert.Contains("<GARVATRO:deviceid>SWD002</GARVATRO:deviceid>", Register("1", "Board Room@1", hash));
+                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", Register("1", "Cellar@1", hash));
+                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", Register("2", "Hall@1", hash));
+                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", Register("1", "Hall@1"));
 
                 string structure = File.ReadAllText(RunningService.Settings + "DeviceStructure.xml");
                 Assert.Matches("<deviceID>SWD001</deviceID>\\s*<propertyID>1</propertyID>\\s*<roomID>Hall@1</roomID>", structure);
                 Assert.DoesNotContain("SWD003", structure);
                 Assert.True(Directory.Exists(RunningService.Devices + "SWD002"));
+            }
+        }
+
+        [Fact]
+        public void RegisterDoorCardAddsTheDeviceUnderItsOwnDivisionWhateverItsPlaceOrCase()
+        {
+            RunningService.InstallBasic();
+            RunningService.SetSetting("PropertyID", "b");
+            File.WriteAllText(RunningService.Settings + "DeviceStructure.xml", "<enterprise_network><levels><level><name>System</name></level></levels>"
+                + "<subdivision><name>Server</name><server><address>127.0.0.1</address></server>"
+                + "<subdivision><name>A</name><division><propertyID>A</propertyID></division></subdivision>"
+                + "<subdivision><name>B</name><division><propertyID>B</propertyID></division></subdivision></subdivision></enterprise_network>");
+            using (RunningService service = RunningService.Start())
+            {
+                Assert.Contains("<GARVATRO:deviceid>SWD001</GARVATRO:deviceid>", Register("b", "Hall@b", Hash()));
+
+                Assert.Equal("B", service.Device("SWD001").parent.Name);
             }
         }
 
@@ -113,6 +150,7 @@ namespace GarroRix.Tests
             {
                 Assert.Contains("<GARVATRO:status>success</GARVATRO:status>", AddEvent("Meeting", "10:00", "11:00"));
                 Assert.Contains("<GARVATRO:status>Failure: The event time conflicts with another</GARVATRO:status>", AddEvent("Seminar", "10:30", "12:00"));
+                Assert.Contains("<GARVATRO:status>Failure: The event name is not allowed</GARVATRO:status>", AddEvent("Party", "14:00", "15:00"));
 
                 DorraDex.RoomEvent added = Assert.Single(RunningService.LoadEvents(RunningService.Settings + "1.xml"));
                 Assert.Equal("Hall@1", added.RoomID);
@@ -121,9 +159,9 @@ namespace GarroRix.Tests
             }
         }
 
-        private static string GetUpdate(string deviceID, int uid, string timestamp = "")
+        private static string GetUpdate(string hash, string deviceID, int uid, string timestamp = "")
         {
-            return RunningService.Post("<GARVATRO:get_update_door_card><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>h</GARVATRO:hash>"
+            return RunningService.Post("<GARVATRO:get_update_door_card><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>" + hash + "</GARVATRO:hash>"
                 + "<GARVATRO:address>10.0.0.7</GARVATRO:address><GARVATRO:propertyid>1</GARVATRO:propertyid><GARVATRO:roomid>Hall@1</GARVATRO:roomid>"
                 + "<GARVATRO:deviceid>" + deviceID + "</GARVATRO:deviceid><GARVATRO:uid>" + uid + "</GARVATRO:uid><GARVATRO:timestamp>" + timestamp
                 + "</GARVATRO:timestamp></GARVATRO:get_update_door_card>");
@@ -138,7 +176,8 @@ namespace GarroRix.Tests
             RunningService.SaveEvents(RunningService.Settings + "1.xml", RunningService.Event("Hall@1", start, "E1"), RunningService.Event("Board Room@1", start, "E2"));
             using (RunningService.Start())
             {
-                string reply = GetUpdate("SWD001", 0);
+                string hash = Hash();
+                string reply = GetUpdate(hash, "SWD001", 0);
 
                 int uid = int.Parse(Regex.Match(reply, "<GARVATRO:assignuid>(\\d+)</GARVATRO:assignuid>").Groups[1].Value);
                 Assert.Contains("<UID>" + uid + "</UID>", File.ReadAllText(RunningService.Settings + "DeviceStructure.xml"));
@@ -147,21 +186,23 @@ namespace GarroRix.Tests
                 Assert.DoesNotContain("<GARVATRO:EventID>E2</GARVATRO:EventID>", reply);
                 Assert.Contains("<GARVATRO:status>Configuration,Room Events</GARVATRO:status>", reply);
                 string timestamp = Regex.Match(reply, "<GARVATRO:timestamp>(.*)</GARVATRO:timestamp>").Groups[1].Value;
-                Assert.Contains("<GARVATRO:status>Room Events</GARVATRO:status>", GetUpdate("SWD001", uid, timestamp));
+                Assert.Contains("<GARVATRO:status>Room Events</GARVATRO:status>", GetUpdate(hash, "SWD001", uid, timestamp));
             }
         }
 
         [Fact]
-        public void GetUpdateTellsAnUnknownUidOrDeviceToReset()
+        public void GetUpdateTellsAnUnknownUidOrDeviceToResetAndRefusesAWrongHash()
         {
             RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1");
             RunningService.SaveEvents(RunningService.Settings + "1.xml");
             using (RunningService.Start())
             {
-                Assert.Contains("<GARVATRO:status>Reset</GARVATRO:status>", GetUpdate("SWD001", 555));
-                Assert.Contains("<GARVATRO:status>Reset</GARVATRO:status>", GetUpdate("SWD009", 100));
-                Assert.DoesNotContain("Reset", GetUpdate("SWD001", 100));
+                string hash = Hash();
+                Assert.Contains("<GARVATRO:status>Reset</GARVATRO:status>", GetUpdate(hash, "SWD001", 555));
+                Assert.Contains("<GARVATRO:status>Reset</GARVATRO:status>", GetUpdate(hash, "SWD009", 100));
+                Assert.DoesNotContain("Reset", GetUpdate(hash, "SWD001", 100));
+                Assert.Contains("<GARVATRO:error_message>General Failure</GARVATRO:error_message>", GetUpdate("h", "SWD001", 100));
             }
         }
 
@@ -196,11 +237,12 @@ namespace GarroRix.Tests
         public void EditRoomNamesRenamesARoomInTheSettings()
         {
             RunningService.InstallBasic();
+            RunningService.SetSetting("Rooms", "Board Room,Town Hall,Hall");
             using (RunningService.Start())
             {
-                Assert.Equal("Atrium,Board Room", RoomNames(RunningService.Post("<GARVATRO:edit_room_names><GARVATRO:room><GARVATRO:previousname>Hall</GARVATRO:previousname>"
+                Assert.Equal("Atrium,Board Room,Town Hall", RoomNames(RunningService.Post("<GARVATRO:edit_room_names><GARVATRO:room><GARVATRO:previousname>Hall</GARVATRO:previousname>"
                     + "<GARVATRO:newname>Atrium</GARVATRO:newname></GARVATRO:room></GARVATRO:edit_room_names>")));
-                Assert.Equal("Board Room,Atrium", RunningService.Setting("Rooms"));
+                Assert.Equal("Board Room,Town Hall,Atrium", RunningService.Setting("Rooms"));
             }
         }
 
@@ -208,10 +250,11 @@ namespace GarroRix.Tests
         public void DeleteRoomNamesRemovesTheRoomAndItsComma()
         {
             RunningService.InstallBasic();
+            RunningService.SetSetting("Rooms", "Hall,Board Room,Town Hall");
             using (RunningService.Start())
             {
-                Assert.Equal("Board Room", RoomNames(RunningService.Post("<GARVATRO:delete_room_names><GARVATRO:room>Hall</GARVATRO:room></GARVATRO:delete_room_names>")));
-                Assert.Equal("Board Room", RunningService.Setting("Rooms"));
+                Assert.Equal("Board Room,Town Hall", RoomNames(RunningService.Post("<GARVATRO:delete_room_names><GARVATRO:room>Hall</GARVATRO:room></GARVATRO:delete_room_names>")));
+                Assert.Equal("Board Room,Town Hall", RunningService.Setting("Rooms"));
             }
         }
 
@@ -246,7 +289,7 @@ namespace GarroRix.Tests
         }
 
         [Fact]
-        public void DeleteDoorCardRemovesTheDeviceEvenWithMarkupInItsName()
+        public void DeleteDoorCardRemovesTheDeviceForItsUserEvenWithMarkupInItsName()
         {
             RunningService.InstallBasic();
             RunningService.WriteDevices("Hall@1", "Board Room@1");
@@ -256,8 +299,12 @@ namespace GarroRix.Tests
             {
                 Assert.Contains("<name>A &amp; B</name>", File.ReadAllText(structure));
 
-                Assert.Contains("<GARVATRO:status>true</GARVATRO:status>",
-                    RunningService.Post("<GARVATRO:delete_door_card><GARVATRO:deviceid>SWD001</GARVATRO:deviceid></GARVATRO:delete_door_card>"));
+                Func<string, string> delete = sent => RunningService.Post("<GARVATRO:delete_door_card><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>"
+                    + sent + "</GARVATRO:hash><GARVATRO:deviceid>SWD001</GARVATRO:deviceid></GARVATRO:delete_door_card>");
+                string hash = Hash();
+                Assert.Contains("<GARVATRO:status>false</GARVATRO:status>", delete("h"));
+                Assert.Contains("SWD001", File.ReadAllText(structure));
+                Assert.Contains("<GARVATRO:status>true</GARVATRO:status>", delete(hash));
 
                 Assert.DoesNotContain("SWD001", File.ReadAllText(structure));
                 Assert.Contains("SWD002", File.ReadAllText(structure));
@@ -266,14 +313,18 @@ namespace GarroRix.Tests
         }
 
         [Fact]
-        public void ServiceStatusAndControllerAnswerWithTheServiceManagersError()
+        public void ServiceStatusAndControllerForItsUserAnswerWithTheServiceManagersError()
         {
             RunningService.InstallBasic();
             using (RunningService.Start())
             {
                 string notImplemented = "Failure: " + new NotImplementedException().Message;
                 Assert.Contains(notImplemented, RunningService.Post("<GARVATRO:get_service_status/>"));
-                Assert.Contains(notImplemented, RunningService.Post("<GARVATRO:get_service_controller><GARVATRO:command>start</GARVATRO:command></GARVATRO:get_service_controller>"));
+                Func<string, string> controller = sent => RunningService.Post("<GARVATRO:get_service_controller><GARVATRO:username>admin</GARVATRO:username><GARVATRO:hash>"
+                    + sent + "</GARVATRO:hash><GARVATRO:command>start</GARVATRO:command></GARVATRO:get_service_controller>");
+                string hash = Hash();
+                Assert.Contains("<GARVATRO:status>failure</GARVATRO:status>", controller("h"));
+                Assert.Contains(notImplemented, controller(hash));
             }
         }
     }
