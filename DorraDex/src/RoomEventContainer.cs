@@ -88,9 +88,9 @@ namespace DorraDex
                 // The room name is added to the list only if
                 // it is not already there.
                 bool found = false;
-                foreach (string rEvnt in roomNames)
+                foreach (string roomName in roomNames)
                 {
-                    if (rEvnt == evnt.RoomName)
+                    if (roomName == evnt.RoomName)
                     {
                         found = true;
                         break;
@@ -209,7 +209,7 @@ namespace DorraDex
 
                         case "IsPostable":
                             // Any text other than "true", in any case, reads as false.
-                            roomEvent.IsPostable = (nd.InnerText.Trim().ToLower() == "true" ? true : false);
+                            roomEvent.IsPostable = nd.InnerText.Trim().ToLower() == "true";
                             break;
                     }
                 }
@@ -324,7 +324,7 @@ namespace DorraDex
                                 roomEvent.ExpectedAttendance = Convert.ToInt32(nd.Attributes["exp_attend"].InnerText);
                                 roomEvent.GuaranteedAttendance = Convert.ToInt32(nd.Attributes["gtd_attend"].InnerText);
                                 roomEvent.SetAttendance = Convert.ToInt32(nd.Attributes["set_attend"].InnerText);
-                                roomEvent.IsPostable = (nd.Attributes["isPostable"].InnerText.Trim().ToLower() == "true" ? true : false);
+                                roomEvent.IsPostable = nd.Attributes["isPostable"].InnerText.Trim().ToLower() == "true";
 
                                 roomEvents.Add(roomEvent);
                                 break;

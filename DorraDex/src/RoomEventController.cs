@@ -30,8 +30,6 @@ namespace DorraDex
 
 
             string[] roomParts;
-            string search1;
-            string search2;
 
             foreach (RoomEvent ev in currentRoomEvents)
             {
@@ -48,9 +46,7 @@ namespace DorraDex
                     roomParts = roomID.Split('@');
                     if (roomParts.Length != 2)
                     {
-                        search1 = ev.RoomID;
-                        search2=roomID;
-                        if (search1 == search2)
+                        if (ev.RoomID == roomID)
                         {
                             returnEvents.Add(ev);
                         }

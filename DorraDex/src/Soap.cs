@@ -74,12 +74,12 @@ namespace DorraDex {
             requestStream.EndWrite(asyncWrite);
 
             //send the request
-            HttpWebResponse stuff = (HttpWebResponse)request.GetResponse();
+            HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
 
             // read the response
-            StreamReader reader = new StreamReader(stuff.GetResponseStream());
+            StreamReader reader = new StreamReader(webResponse.GetResponseStream());
             response = reader.ReadToEnd();
-            stuff.Close();
+            webResponse.Close();
             reader.Dispose();
             reader.Close();
             request.Abort();
