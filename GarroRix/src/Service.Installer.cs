@@ -63,7 +63,7 @@ namespace GarroRix
                 string strInstallType = this.Context.Parameters["KeyValue0"];
                 string strExchangeAccount = string.Empty;
                 string strExchangePassword = string.Empty;
-                string strPropertyID = string.Empty;
+                string strWriteToExchange = string.Empty;
                 string strDays = "30";
                 string strRoomsList = string.Empty;
                 string strSMTP = string.Empty;
@@ -112,16 +112,16 @@ namespace GarroRix
                 // Help desk, property id and PIN are read for every install type, including
                 // unrecognised ones.
                 string strHelpDesk = this.Context.Parameters["KeyValue5"];
-                string strPropertyID2 = this.Context.Parameters["KeyValue3"];
+                string strPropertyID = this.Context.Parameters["KeyValue3"];
                 string strQuasatixPIN = this.Context.Parameters["KeyValue7"];
 
-                if (strPropertyID == "1")
+                if (strWriteToExchange == "1")
                 {
-                    strPropertyID = "True";
+                    strWriteToExchange = "True";
                 }
                 else
                 {
-                    strPropertyID = "False";
+                    strWriteToExchange = "False";
                 }
 
                 // Deleting first matters because the writer below appends. Without it, the header
@@ -167,7 +167,7 @@ namespace GarroRix
                 settingsFile.IniWriteValue("Settings", "Account", strExchangeAccount);
                 settingsFile.IniWriteValue("Settings", "Password", strExchangePassword);
                 settingsFile.IniWriteValue("Settings", "PIN", strQuasatixPIN);
-                settingsFile.IniWriteValue("Settings", "PropertyID", strPropertyID2);
+                settingsFile.IniWriteValue("Settings", "PropertyID", strPropertyID);
                 // Frequency, Encrypted, URL, Domain, ExchangeVersion, KeepAlive and Pause are
                 // always written with fixed values, never from installer input.
                 settingsFile.IniWriteValue("Settings", "Frequency", "15");
@@ -179,7 +179,7 @@ namespace GarroRix
                 settingsFile.IniWriteValue("Settings", "LogonPassword", strLogonPassword);
                 settingsFile.IniWriteValue("Settings", "LogonPort", strLogonPort);
                 settingsFile.IniWriteValue("Settings", "SSL", strLogonSSL);
-                settingsFile.IniWriteValue("Settings", "WriteToExchange", strPropertyID);
+                settingsFile.IniWriteValue("Settings", "WriteToExchange", strWriteToExchange);
                 settingsFile.IniWriteValue("Settings", "Rooms", strRoomsList);
                 settingsFile.IniWriteValue("Settings", "InstallType", strInstallType);
                 settingsFile.IniWriteValue("Settings", "NSSFile", strNSSPath);
