@@ -165,7 +165,7 @@ namespace GarroRix
             serverBGWorker.RunWorkerAsync();
         }
 
-        private void TryCeateEventsPropertyFile()
+        private void TryCreateEventsPropertyFile()
         {
             string eventsFile = strApplicationFolder + @"\Settings\" + PropertyID + ".xml";
             if (!File.Exists(eventsFile) && !string.IsNullOrEmpty(PropertyID))
@@ -216,8 +216,8 @@ namespace GarroRix
         {
             thisTimer.Interval = 1000; //ms
 
-            int nextSecondToDelete = (2 * 60) - intInterval;
-            if (nextSecondToDelete < 0)
+            int secondsLeftInCycle = (2 * 60) - intInterval;
+            if (secondsLeftInCycle < 0)
             {
                 thisTimer.Enabled = false;
                 intInterval = 0;
@@ -239,7 +239,7 @@ namespace GarroRix
 
                 if (intInterval == 5 || intInterval == 65)
                 {
-                    TryCeateEventsPropertyFile();
+                    TryCreateEventsPropertyFile();
                     subCopyDeviceScreenCapture();
                     subCopyDataFile();
                     subMergeCustomEvents(strApplicationFolder + @"\Settings\" + PropertyID + ".xml");
@@ -668,10 +668,10 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:authenticate");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:authenticate");
+                if (requestNodes.Count > 0)
                 {
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -711,8 +711,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:authenticate_pin");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:authenticate_pin");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
                     string hash = "";
@@ -721,7 +721,7 @@ namespace GarroRix
                     string roomIdentifier = "";
                     string ApproveMessage = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -776,8 +776,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:register_door_card");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:register_door_card");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
                     string hash = "";
@@ -785,7 +785,7 @@ namespace GarroRix
                     string propertyvalue = "";
                     string roomval = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -859,8 +859,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:request_help_door_card");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:request_help_door_card");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
                     string hash = "";
@@ -868,7 +868,7 @@ namespace GarroRix
                     string propertyvalue = "";
                     string deviceId = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -916,13 +916,13 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:add_event_door_card");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:add_event_door_card");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
                     string hash = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -934,12 +934,12 @@ namespace GarroRix
                             }
                         }
                     }
-                    if (!blnValidateMeetingTime(fileNameNode))
+                    if (!blnValidateMeetingTime(requestNodes))
                     {
                         string DuplicateeServerResponse = SoapMessages.AddEventResponseMessage(uservalue, hash, "Failure: The event time conflicts with another");
                         return DuplicateeServerResponse;
                     }
-                    subAddNewEvent(fileNameNode);
+                    subAddNewEvent(requestNodes);
                     if (!blnValidMeetingName)
                     {
                         return SoapMessages.AddEventResponseMessage(uservalue, hash, "Failure: The event name is not allowed");
@@ -964,8 +964,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_update_door_card");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_update_door_card");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
                     string hash = "";
@@ -975,7 +975,7 @@ namespace GarroRix
                     string deviceId = "";
                     string timestamp = "";
                     int uid = 0;
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -1051,10 +1051,10 @@ namespace GarroRix
                             networkStructure.Save(deviceStructureFilePath);
                         }
 
-                        string mystring = rejectUnknownUid(uid);
-                        if (!string.IsNullOrEmpty(mystring))
+                        string resetResponse = rejectUnknownUid(uid);
+                        if (!string.IsNullOrEmpty(resetResponse))
                         {
-                            response += mystring;
+                            response += resetResponse;
                             return response;
                         }
 
@@ -1127,8 +1127,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_network_structure");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_network_structure");
+                if (requestNodes.Count > 0)
                 {
                     return SoapMessages.NetworkStructureResponseMessage(networkStructure.ToXML());
                 }
@@ -1147,12 +1147,12 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_room_names");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_room_names");
+                if (requestNodes.Count > 0)
                 {
                     string uservalue = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -1186,8 +1186,8 @@ namespace GarroRix
             {
                 logger.LogInformation("SoapResponseEditRoomNames\n\n\n" + document.OuterXml);
 
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:edit_room_names");
-                if (fileNameNode.Count > 0 && service == null)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:edit_room_names");
+                if (requestNodes.Count > 0 && service == null)
                 {
                     IniFile ini = new IniFile(strSettingsFile);
                     string strIniValue = ini.IniReadValue("Settings", "Rooms");
@@ -1242,14 +1242,14 @@ namespace GarroRix
             {
                 logger.LogInformation("SoapResponseDeleteRoomNames\n\n\n" + document.OuterXml);
 
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:delete_room_names");
-                if (fileNameNode.Count > 0 && service == null)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:delete_room_names");
+                if (requestNodes.Count > 0 && service == null)
                 {
                     IniFile ini = new IniFile(strSettingsFile);
                     string strIniValue = ini.IniReadValue("Settings", "Rooms");
                     string strNewValue = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
@@ -1297,8 +1297,8 @@ namespace GarroRix
             {
 			    logger.LogInformation("SoapResponseAddRoomNames\n\n\n" + document.OuterXml);
 
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:add_room_names");
-                if (fileNameNode.Count > 0 && service == null)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:add_room_names");
+                if (requestNodes.Count > 0 && service == null)
                 {
                     IniFile ini = new IniFile(strSettingsFile);
                     string strIniValue = ini.IniReadValue("Settings", "Rooms");
@@ -1331,8 +1331,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_service_status");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_service_status");
+                if (requestNodes.Count > 0)
                 {
                     ServiceController sc = new System.ServiceProcess.ServiceController("GarroRix");
                     string status = sc.Status.ToString();
@@ -1354,31 +1354,31 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_service_controller");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_service_controller");
+                if (requestNodes.Count > 0)
                 {
-                    string uservalue = "";
+                    string command = "";
 
-                    foreach (XmlNode node in fileNameNode)
+                    foreach (XmlNode node in requestNodes)
                     {
                         if (node.HasChildNodes)
                         {
                             for (int j = 0; j < node.ChildNodes.Count; j++)
                             {
                                 string theItem = node.ChildNodes[j].Name;
-                                if (theItem == "GARVATRO:command") { uservalue = node.ChildNodes[j].FirstChild.Value; }
+                                if (theItem == "GARVATRO:command") { command = node.ChildNodes[j].FirstChild.Value; }
                             }
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(uservalue))
+                    if (!string.IsNullOrEmpty(command))
                     {
                         if (!blnVerified(document.GetElementsByTagName("GARVATRO:username")[0].InnerText, document.GetElementsByTagName("GARVATRO:hash")[0].InnerText, "status"))
                         {
                             return SoapMessages.RequestServiceControllerResponseMessage("failure");
                         }
                         String result = String.Empty;
-                        switch (uservalue)
+                        switch (command)
                         {
                             case "start":
                                 result = subStartService();
@@ -1410,8 +1410,8 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:get_file_contents");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:get_file_contents");
+                if (requestNodes.Count > 0)
                 {
                     XmlNodeList fileNameContents = document.GetElementsByTagName("GARVATRO:filename");
                     string strFileName = fileNameContents[0].InnerText;
@@ -1471,11 +1471,11 @@ namespace GarroRix
             string response = string.Empty;
             try
             {
-                XmlNodeList fileNameNode = document.GetElementsByTagName("GARVATRO:delete_door_card");
-                if (fileNameNode.Count > 0)
+                XmlNodeList requestNodes = document.GetElementsByTagName("GARVATRO:delete_door_card");
+                if (requestNodes.Count > 0)
                 {
-                    XmlNodeList fileNameContents = document.GetElementsByTagName("GARVATRO:deviceid");
-                    string deviceId = fileNameContents[0].InnerText;
+                    XmlNodeList deviceIdNodes = document.GetElementsByTagName("GARVATRO:deviceid");
+                    string deviceId = deviceIdNodes[0].InnerText;
                     if (!blnVerified(document.GetElementsByTagName("GARVATRO:username")[0].InnerText, document.GetElementsByTagName("GARVATRO:hash")[0].InnerText, "status"))
                     {
                         return SoapMessages.DeleteDoorCardResponseMessage("false");
@@ -1583,7 +1583,7 @@ namespace GarroRix
             return strTimeStamp;
         }
 
-        private void subAddNewEvent(XmlNodeList fileNameNode)
+        private void subAddNewEvent(XmlNodeList requestNodes)
         {
             string roomName = "";
             string date = "";
@@ -1592,7 +1592,7 @@ namespace GarroRix
             string roomID = "";
             blnValidMeetingName = true;
 
-            foreach (XmlNode node in fileNameNode)
+            foreach (XmlNode node in requestNodes)
             {
                 if (node.HasChildNodes)
                 {
@@ -1617,8 +1617,8 @@ namespace GarroRix
                         {
                             roomName = node.ChildNodes[j].FirstChild.Value;
 
-                            char[] arrDelimiterar = { ';' };
-                            string[] arrAccounts = emailAddress.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
+                            char[] arrDelimiters = { ';' };
+                            string[] arrAccounts = emailAddress.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
                             if (arrAccounts.Length > 0)
                             {
                                 EmailAddress organizer = new EmailAddress(arrAccounts[0]);
@@ -1694,7 +1694,7 @@ namespace GarroRix
             return blnValid;
         }
 
-        private bool blnValidateMeetingTime(XmlNodeList fileNameNode)
+        private bool blnValidateMeetingTime(XmlNodeList requestNodes)
         {
             subGetExchangeData();
 
@@ -1705,7 +1705,7 @@ namespace GarroRix
             string meetingName = "";
             string roomName = "";
 
-            foreach (XmlNode node in fileNameNode)
+            foreach (XmlNode node in requestNodes)
             {
                 if (node.HasChildNodes)
                 {
@@ -2225,9 +2225,9 @@ namespace GarroRix
             ModFunctions.decrypt(); 
             strServicePassword = ModFunctions.decrypted;
             string challengeMD5 = ModFunctions.strMD5_Encrypt(strRandom);
-            string responseMD5 = ModFunctions.strSHA256_Encrypt(ModFunctions.strMD5_Encrypt(strServicePassword) + challengeMD5);
+            string responseHash = ModFunctions.strSHA256_Encrypt(ModFunctions.strMD5_Encrypt(strServicePassword) + challengeMD5);
 
-            if (responseMD5.ToLower() == strHash) { return true; }
+            if (responseHash.ToLower() == strHash) { return true; }
             else { return false; }
         }
         private bool blnPINVerified(string strUser, string strHashToVerify, string strDeviceID)
@@ -2284,8 +2284,8 @@ namespace GarroRix
             strReceivedDevicePIN += strDevicePIN(strDeviceID);
 
             strReceivedDevicePIN = strReceivedDevicePIN.Replace(";", ",");
-            char[] arrDelimiterar = { ',' };
-            string[] arrAccounts = strReceivedDevicePIN.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
+            char[] arrDelimiters = { ',' };
+            string[] arrAccounts = strReceivedDevicePIN.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
 
             //loop through the list of all pins added including the device
             //then log into the service
@@ -2468,26 +2468,26 @@ namespace GarroRix
         /// <param name="strDeviceID"></param>
         private void subCreateDeviceFolder(string strDeviceID)
         {
-            string strHtaFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Keywest Technology\Traffic Manager Server\Application\SWDevices";
+            string swDevicesFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Keywest Technology\Traffic Manager Server\Application\SWDevices";
             
-            if (!Directory.Exists(strHtaFolder))
+            if (!Directory.Exists(swDevicesFolderPath))
             {
-                Directory.CreateDirectory(strHtaFolder);
+                Directory.CreateDirectory(swDevicesFolderPath);
             }
 
-            if (!Directory.Exists(strHtaFolder + @"\" + strDeviceID))
+            if (!Directory.Exists(swDevicesFolderPath + @"\" + strDeviceID))
             {
-                Directory.CreateDirectory(strHtaFolder + @"\" + strDeviceID);
+                Directory.CreateDirectory(swDevicesFolderPath + @"\" + strDeviceID);
             }
 
             string strDriveLetter = Path.GetPathRoot(strApplicationFolder);
             string strSettingsFolder = strDriveLetter + @"inetpub\wwwroot\tmlive\data\Dalvorix";
 
             string sourceFile_X = strSettingsFolder + @"\DefaultSettings.xml";
-            subFileCopyValidation(sourceFile_X, strHtaFolder + @"\" + strDeviceID + @"\Settings.xml");
-            subFileCopyValidation(strSettingsFolder + @"\background.png", strHtaFolder + @"\" + strDeviceID + @"\background.png");
-            subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white_small.png", strHtaFolder + @"\" + strDeviceID + @"\GARVATRO_white_small.png");
-            subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white.png", strHtaFolder + @"\" + strDeviceID + @"\GARVATRO_white.png");
+            subFileCopyValidation(sourceFile_X, swDevicesFolderPath + @"\" + strDeviceID + @"\Settings.xml");
+            subFileCopyValidation(strSettingsFolder + @"\background.png", swDevicesFolderPath + @"\" + strDeviceID + @"\background.png");
+            subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white_small.png", swDevicesFolderPath + @"\" + strDeviceID + @"\GARVATRO_white_small.png");
+            subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white.png", swDevicesFolderPath + @"\" + strDeviceID + @"\GARVATRO_white.png");
         }
 
         private void subEditSettingsFile(string strSettingsFile, string strRoomID)
@@ -2614,9 +2614,9 @@ namespace GarroRix
 
                     service.KeepAlive = myKeepAlive;
 
-                    char[] arrDelimiterar = { ';' };
-                    string[] arrAccounts = emailAddress.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
-                    string[] arrPasswords = strPassword.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
+                    char[] arrDelimiters = { ';' };
+                    string[] arrAccounts = emailAddress.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
+                    string[] arrPasswords = strPassword.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
 
                     int intCount = 0;
                     foreach (string strEmailAddress in arrAccounts)
@@ -2934,9 +2934,9 @@ namespace GarroRix
             try
             {
                 //set the locals for determining which service instance to use
-                char[] arrDelimiterar = { ';' };
-                string[] arrAccounts = emailAddress.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
-                string[] arrPasswords = this.strPassword.Split(arrDelimiterar, StringSplitOptions.RemoveEmptyEntries);
+                char[] arrDelimiters = { ';' };
+                string[] arrAccounts = emailAddress.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
+                string[] arrPasswords = this.strPassword.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
                 int intCount = 0;
                 foreach (string strEmailAddress in arrAccounts)
                 {
@@ -2965,11 +2965,11 @@ namespace GarroRix
             }
         }
 
-        private string subProduceEventID(DateTime dateTime, DateTime dateTime_2, string p)
+        private string subProduceEventID(DateTime startDateTime, DateTime endDateTime, string strRoomID)
         {
             string strEventID = string.Empty;
 
-            string strDoubleID = Convert.ToString(dateTime.Ticks + dateTime_2.Ticks) + p;
+            string strDoubleID = Convert.ToString(startDateTime.Ticks + endDateTime.Ticks) + strRoomID;
             char[] charChar = strDoubleID.ToCharArray();
             foreach (char item in charChar)
             {
@@ -3116,12 +3116,12 @@ namespace GarroRix
 
                 this.logger.LogWarning(swdList);
 
-                int nextAvaliableId = Utility.getNextAvailableId(currentIds, 1);
+                int nextAvailableId = Utility.getNextAvailableId(currentIds, 1);
 
-                this.logger.LogWarning("nextAvaliableId: " + nextAvaliableId);
+                this.logger.LogWarning("nextAvaliableId: " + nextAvailableId);
 
                 //finally set the value to the next available and save it to disk
-                string newDeviceId = "SWD" + nextAvaliableId.ToString().PadLeft(3, '0');
+                string newDeviceId = "SWD" + nextAvailableId.ToString().PadLeft(3, '0');
                 Settings1.Default.nextAvailableDeviceID = newDeviceId;
                 Settings1.Default.Save(); 
             }
@@ -3263,8 +3263,8 @@ namespace GarroRix
             else if(RoomIDs.Count() == 0) //skip parsing this line again if the rooms have already been loaded
             {   
                 string strRooms = ini.IniReadValue("Settings", "Rooms");
-                char[] arrDelimiterar = { ',' };
-                string[] arrRooms = strRooms.Split(arrDelimiterar);
+                char[] arrDelimiters = { ',' };
+                string[] arrRooms = strRooms.Split(arrDelimiters);
                 foreach (string strName in arrRooms)
                 {
                     EmailAddress objEmail = new EmailAddress(strName + "@" + PropertyID);
@@ -3312,10 +3312,10 @@ namespace GarroRix
                 sbRooms.Append(kvp.Key).Append(",");
             }
 
-            string sbTemp = sbRooms.ToString();
-            sbTemp = sbTemp.TrimEnd(',');
+            string strRooms = sbRooms.ToString();
+            strRooms = strRooms.TrimEnd(',');
 
-            return sbTemp;
+            return strRooms;
         }
 
         private void subDeleteFolder(string strDeviceID)
@@ -3336,7 +3336,7 @@ namespace GarroRix
 
         private string subGetKeyByValue(string strValue)
         {
-            string strString = string.Empty;
+            string strKey = string.Empty;
             if (RoomIDs != null)
             {
                 EmailAddress email = new EmailAddress(strValue);
@@ -3344,12 +3344,12 @@ namespace GarroRix
                 {
                     if (email.Address.Equals(kvp.Value.Address))
                     {
-                        strString = kvp.Key;
+                        strKey = kvp.Key;
                         break;
                     }
                 }
             }
-            return strString;
+            return strKey;
         }
 
         private string subStartService()
@@ -3407,7 +3407,7 @@ namespace GarroRix
             try
             {
                 sc.Refresh();
-                int millisec1 = 10000;
+                int timeoutMilliseconds = 10000;
                 int tickcounter = 0;
 
                 if (sc.Status != ServiceControllerStatus.Stopped)
@@ -3418,7 +3418,7 @@ namespace GarroRix
                         sc.Refresh();
                         Thread.Sleep(100);
                         tickcounter++;
-                        if (tickcounter >= millisec1/100)
+                        if (tickcounter >= timeoutMilliseconds/100)
                         {
                             return "Restart Stop Timeout Exceeded";
                         }

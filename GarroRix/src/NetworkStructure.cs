@@ -838,17 +838,17 @@ namespace GarroRix
                 else
                 {
                     //Step 1. Get root element with a matching PropertyID
-                    IEnumerable<XElement> bigsiblings =
+                    IEnumerable<XElement> divisionSubdivisions =
                         from div in xDoc.Descendants("division")
                         where ((string)div.Element("propertyID")).ToLower() == newNode.PropertyID.ToLower()
                         select div.Parent;
 
                     //Step 2. Create XML from the passed node
-                    foreach (XElement sib in bigsiblings)
+                    foreach (XElement subdivision in divisionSubdivisions)
                     {
                         // This is the matching division's subdivision, which takes the device.
                         XElement parent;
-                        parent = sib;
+                        parent = subdivision;
 
                         //Step 3. Add child subdivision to the newly added subdivision
                         parent.Add(
@@ -888,11 +888,11 @@ namespace GarroRix
         /// </summary>
         private bool blnDivisionExists(string propertyID, XDocument xmlDoc)
         {
-            IEnumerable<IDContainer<string>> csmPropertyIDs =
+            IEnumerable<IDContainer<string>> propertyIDs =
             from divisions in xmlDoc.Descendants("division")
             select new IDContainer<string>(divisions.Descendants("propertyID").First().Value);
 
-            foreach (IDContainer<string> id in csmPropertyIDs)
+            foreach (IDContainer<string> id in propertyIDs)
             {
                 if (propertyID.ToLower() == id.ID.ToLower())
                     return true;
