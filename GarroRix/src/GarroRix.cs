@@ -62,7 +62,7 @@ namespace GarroRix
         //services
         private List<KeyValuePair<string, EmailAddress>> lstRoomIDs = new List<KeyValuePair<string, EmailAddress>>();
         private Dictionary<string, EmailAddress> RoomIDs = new Dictionary<string, EmailAddress>();
-        private static int intInterval = new int(); //static so that it persists throughout the calling of the Service1 class constructer each interval
+        private static int intInterval; //static so that it persists throughout the calling of the Service1 class constructer each interval
 
         private DorraDex.LoggerGARVATRO logger = new DorraDex.LoggerGARVATRO("GarroRix", "Application");
 
@@ -818,12 +818,9 @@ namespace GarroRix
                             {
                                 if (propertyvalue == this.PropertyID)
                                 {
-                                    var mylist = subGetRoomIDsXML();
-                                    var serverResponse = SoapMessages.RegisterRoomIDsMessage(mylist);
-                                    return serverResponse;
+                                    return SoapMessages.RegisterRoomIDsMessage(subGetRoomIDsXML());
                                 }
-                                var mylist2 = SoapMessages.RegisterRoomIDsMessage("<GARVATRO:rooms></GARVATRO:rooms>");
-                                return mylist2;
+                                return SoapMessages.RegisterRoomIDsMessage("<GARVATRO:rooms></GARVATRO:rooms>");
                             }
                         }
                     }
@@ -936,8 +933,7 @@ namespace GarroRix
                     }
                     if (!blnValidateMeetingTime(requestNodes))
                     {
-                        string DuplicateeServerResponse = SoapMessages.AddEventResponseMessage(uservalue, hash, "Failure: The event time conflicts with another");
-                        return DuplicateeServerResponse;
+                        return SoapMessages.AddEventResponseMessage(uservalue, hash, "Failure: The event time conflicts with another");
                     }
                     subAddNewEvent(requestNodes);
                     if (!blnValidMeetingName)
@@ -1833,7 +1829,7 @@ namespace GarroRix
 
                         XmlNode settingsNode = xmlDoc.SelectSingleNode("GARVATRO:DoorCardSettings", ns);
                         subCopyImages(webSettingsFolder, deviceFolder, xmlDoc, ns);
-                        strSettingsResponse = settingsNode.OuterXml.ToString();
+                        strSettingsResponse = settingsNode.OuterXml;
                     }
                 }
             }
@@ -2483,8 +2479,7 @@ namespace GarroRix
             string strDriveLetter = Path.GetPathRoot(strApplicationFolder);
             string strSettingsFolder = strDriveLetter + @"inetpub\wwwroot\tmlive\data\Dalvorix";
 
-            string sourceFile_X = strSettingsFolder + @"\DefaultSettings.xml";
-            subFileCopyValidation(sourceFile_X, swDevicesFolderPath + @"\" + strDeviceID + @"\Settings.xml");
+            subFileCopyValidation(strSettingsFolder + @"\DefaultSettings.xml", swDevicesFolderPath + @"\" + strDeviceID + @"\Settings.xml");
             subFileCopyValidation(strSettingsFolder + @"\background.png", swDevicesFolderPath + @"\" + strDeviceID + @"\background.png");
             subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white_small.png", swDevicesFolderPath + @"\" + strDeviceID + @"\GARVATRO_white_small.png");
             subFileCopyValidation(strSettingsFolder + @"\GARVATRO_white.png", swDevicesFolderPath + @"\" + strDeviceID + @"\GARVATRO_white.png");
@@ -2772,16 +2767,14 @@ namespace GarroRix
 
                 if (recurringMasterItem == null)
                 {
-                    Item item = appt;
-                    if (item.Id != null && item.Sensitivity.ToString() == "Private")
+                    if (appt.Id != null && appt.Sensitivity.ToString() == "Private")
                     {
                         EventDisplayName = "Private Meeting";
                     }
                 }
                 else
                 {
-                    Item masterItem = recurringMasterItem;
-                    if (masterItem.Sensitivity.ToString() == "Private")
+                    if (recurringMasterItem.Sensitivity.ToString() == "Private")
                     {
                         EventDisplayName = "Private Meeting";
                     }
@@ -2951,7 +2944,7 @@ namespace GarroRix
                 Appointment appointment = new Appointment(service);
 
                 appointment.Subject = objEvent.EventDisplayName;
-                appointment.Body = (objEvent.EventDisplayName.ToString() + " meeting. This meeeting was created from the DalvoRix Door Card device");
+                appointment.Body = (objEvent.EventDisplayName + " meeting. This meeeting was created from the DalvoRix Door Card device");
                 appointment.Start = objEvent.StartDateTime;
                 appointment.End = objEvent.EndDateTime;
                 appointment.Location = objEvent.RoomName;
@@ -2970,8 +2963,7 @@ namespace GarroRix
             string strEventID = string.Empty;
 
             string strDoubleID = Convert.ToString(startDateTime.Ticks + endDateTime.Ticks) + strRoomID;
-            char[] charChar = strDoubleID.ToCharArray();
-            foreach (char item in charChar)
+            foreach (char item in strDoubleID)
             {
                 int intLetter = Convert.ToInt32(item);
 
@@ -3224,10 +3216,7 @@ namespace GarroRix
         
         private string subGetRoomID(string strRoomName)
         {
-            string strValue = String.Empty;
-            strValue = RoomIDs[strRoomName].Address;
-
-            return strValue;
+            return RoomIDs[strRoomName].Address;
         }
 		/// <summary>
 		/// Data mining the room list from Exchange Server and supercede with locally created value(s)
@@ -3557,13 +3546,11 @@ namespace GarroRix
                 .Where(x => (string)x.Element("name") == objEvent.RoomName)
                 .SelectMany(x => x.Elements("broken_down_room"), (x, brokenrooms) => brokenrooms);
 
-            object objItemCopy;
             RoomEvent objCopiedRoomEvent;
 
             foreach (XElement xe in result)
             {
-                objItemCopy = CloneObject(objEvent);
-                objCopiedRoomEvent = (RoomEvent)objItemCopy;
+                objCopiedRoomEvent = (RoomEvent)CloneObject(objEvent);
                 
                 objCopiedRoomEvent.RoomName = ((XElement)xe.LastNode).Value;
                 objCopiedRoomEvent.RoomID = ((XElement)xe.FirstNode).Value;

@@ -250,7 +250,7 @@ namespace GarroRix
                                                         "BackgroundImage"};
                     // The flag is true only for devices, so device-only fields are shown for
                     // devices and hidden for every other type.
-                    subMakePropertiesBrowsable(this, readonlyPropertyNames, ((type == NodeType.NODE_DEVICE) ? true : false));
+                    subMakePropertiesBrowsable(this, readonlyPropertyNames, type == NodeType.NODE_DEVICE);
                     return type;
                 }
                 set
@@ -629,9 +629,8 @@ namespace GarroRix
             {
                 string ipaddress = "";
 
-                IPHostEntry hostInformation = new IPHostEntry();
                 string host = System.Net.Dns.GetHostName();
-                hostInformation = System.Net.Dns.GetHostEntry(host);
+                IPHostEntry hostInformation = System.Net.Dns.GetHostEntry(host);
                 IPAddress[] IpAddressList = hostInformation.AddressList;
                 // Scans the host addresses from last to first and takes the first IPv4 one it
                 // meets, which is the last IPv4 address in the list. If no IPv4 address is found
@@ -846,12 +845,8 @@ namespace GarroRix
                     //Step 2. Create XML from the passed node
                     foreach (XElement subdivision in divisionSubdivisions)
                     {
-                        // This is the matching division's subdivision, which takes the device.
-                        XElement parent;
-                        parent = subdivision;
-
                         //Step 3. Add child subdivision to the newly added subdivision
-                        parent.Add(
+                        subdivision.Add(
                                 new XElement("subdivision", new XElement("name", newNode.Name),
                                                             new XElement("device", new XElement("address", newNode.Address)),
                                                             new XElement("deviceID", newNode.DeviceID),
