@@ -2176,9 +2176,9 @@ namespace GarroRix
                return false;
             }
 
-            string strFileUser = null;
-            string strFilePwd = null;
-            string strEncFilePwd = null;
+            string strFileKey = null;
+            string strFileValue = null;
+            string strFileLine = null;
             bool blnUserMatched = false;
             string strServicePassword = string.Empty;
             //find the docroot for this device
@@ -2189,30 +2189,30 @@ namespace GarroRix
             {
                 using (StreamReader iFile = new StreamReader(strFileToOpen))
                 {
-                    strEncFilePwd = iFile.ReadLine();
-                    while (strEncFilePwd != null)
+                    strFileLine = iFile.ReadLine();
+                    while (strFileLine != null)
                     {
-                        if (Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) > 0)
+                        if (Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) > 0)
                         {
-                            strFileUser = Microsoft.VisualBasic.Strings.Mid(strEncFilePwd, 1, Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) - 1);
-                            strFilePwd = Microsoft.VisualBasic.Strings.Mid(strEncFilePwd, Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) + 1);
-                            if (strFileUser.ToUpper() == "USERNAME")
+                            strFileKey = Microsoft.VisualBasic.Strings.Mid(strFileLine, 1, Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) - 1);
+                            strFileValue = Microsoft.VisualBasic.Strings.Mid(strFileLine, Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) + 1);
+                            if (strFileKey.ToUpper() == "USERNAME")
                             {
-                                if (strFilePwd == strUser)
+                                if (strFileValue == strUser)
                                 { 
                                     blnUserMatched = true; 
                                 }
                             }
-                            else if (strFileUser.ToUpper() == "USERPWD")
+                            else if (strFileKey.ToUpper() == "USERPWD")
                             {
                                 if (blnUserMatched)
                                 { 
-                                    strServicePassword = strFilePwd;
+                                    strServicePassword = strFileValue;
                                     break; 
                                 }
                             }
                         }
-                        strEncFilePwd = iFile.ReadLine();
+                        strFileLine = iFile.ReadLine();
                     }
                 }
             }
@@ -2229,9 +2229,9 @@ namespace GarroRix
         private bool blnPINVerified(string strUser, string strHashToVerify, string strDeviceID)
         {
             string strCurrentHash;
-            string strFileUser = null;
-            string strFilePwd = null;
-            string strEncFilePwd = null;
+            string strFileKey = null;
+            string strFileValue = null;
+            string strFileLine = null;
             bool blnUserMatched = false;
             string strServicePassword = string.Empty;
             //find the docroot for this device
@@ -2242,30 +2242,30 @@ namespace GarroRix
             {
                 using (StreamReader iFile = new StreamReader(strFileToOpen))
                 {
-                    strEncFilePwd = iFile.ReadLine();
-                    while (strEncFilePwd != null)
+                    strFileLine = iFile.ReadLine();
+                    while (strFileLine != null)
                     {
-                        if (Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) > 0)
+                        if (Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) > 0)
                         {
-                            strFileUser = Microsoft.VisualBasic.Strings.Mid(strEncFilePwd, 1, Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) - 1);
-                            strFilePwd = Microsoft.VisualBasic.Strings.Mid(strEncFilePwd, Microsoft.VisualBasic.Strings.InStr(strEncFilePwd, "=", CompareMethod.Binary) + 1);
-                            if (strFileUser.ToUpper() == "USERNAME")
+                            strFileKey = Microsoft.VisualBasic.Strings.Mid(strFileLine, 1, Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) - 1);
+                            strFileValue = Microsoft.VisualBasic.Strings.Mid(strFileLine, Microsoft.VisualBasic.Strings.InStr(strFileLine, "=", CompareMethod.Binary) + 1);
+                            if (strFileKey.ToUpper() == "USERNAME")
                             {
-                                if (strFilePwd == strUser)
+                                if (strFileValue == strUser)
                                 {
                                     blnUserMatched = true;
                                 }
                             }
-                            else if (strFileUser.ToUpper() == "USERPWD")
+                            else if (strFileKey.ToUpper() == "USERPWD")
                             {
                                 if (blnUserMatched)
                                 {
-                                    strServicePassword = strFilePwd;
+                                    strServicePassword = strFileValue;
                                     break;
                                 }
                             }
                         }
-                        strEncFilePwd = iFile.ReadLine();
+                        strFileLine = iFile.ReadLine();
                     }
                 }
             }
@@ -2276,16 +2276,16 @@ namespace GarroRix
 
 
             IniFile ini = new IniFile(strSettingsFile);
-            string strReceivedDevicePIN = ini.IniReadValue("Settings", "PIN");
-            strReceivedDevicePIN += strDevicePIN(strDeviceID);
+            string strPINs = ini.IniReadValue("Settings", "PIN");
+            strPINs += strDevicePIN(strDeviceID);
 
-            strReceivedDevicePIN = strReceivedDevicePIN.Replace(";", ",");
+            strPINs = strPINs.Replace(";", ",");
             char[] arrDelimiters = { ',' };
-            string[] arrAccounts = strReceivedDevicePIN.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
+            string[] arrPINs = strPINs.Split(arrDelimiters, StringSplitOptions.RemoveEmptyEntries);
 
             //loop through the list of all pins added including the device
             //then log into the service
-            foreach (string strPIN in arrAccounts)
+            foreach (string strPIN in arrPINs)
             {
                 strCurrentHash = ModFunctions.strSHA256_Encrypt(ModFunctions.strMD5_Encrypt(strServicePassword) + ModFunctions.strMD5_Encrypt(strPIN) + challenge);
                 if (strHashToVerify == strCurrentHash || strHashToVerify.ToUpper() == strCurrentHash.ToUpper())
@@ -3234,9 +3234,9 @@ namespace GarroRix
 
             if (type == InstallType.EXCHANGE && !blnManualOverride)
             {
-                EmailAddressCollection RLs = service.GetRoomLists();// Use the ExchangeWebService's GetRoomLists that returns a collection.
+                EmailAddressCollection roomLists = service.GetRoomLists();// Use the ExchangeWebService's GetRoomLists that returns a collection.
 
-                foreach (EmailAddress objItem in RLs)
+                foreach (EmailAddress objItem in roomLists)
                 {
                     // Use the EmailAddress that was returned from ExchangeWebService's GetRoomLists in the EWS Managed API's GetRooms method.
                     Collection<EmailAddress> rooms = service.GetRooms(objItem);

@@ -88,8 +88,8 @@ namespace GarroRix
 
         public static string ParseChallenge(string xml)
         {
-            string xPathTestResult = null;
-            string strTestResult = null;
+            string xPathStatus = null;
+            string strStatus = null;
             XmlDocument xmlDoc = new XmlDocument();
             // With a null resolver, LoadXml does not fetch external DTDs or entities.
             xmlDoc.XmlResolver = null;
@@ -98,9 +98,9 @@ namespace GarroRix
             XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
             ns.AddNamespace("SOAP", "http://www.w3.org/2001/12/soap-envelope");
             ns.AddNamespace("GARVATRO", "http://www.quasatixtechnology.com");
-            xPathTestResult = "SOAP:Envelope/SOAP:Body/GARVATRO:authenticate_response/GARVATRO:status";
-            strTestResult = (xmlDoc.SelectSingleNode(xPathTestResult, ns)).InnerText;
-            return strTestResult;
+            xPathStatus = "SOAP:Envelope/SOAP:Body/GARVATRO:authenticate_response/GARVATRO:status";
+            strStatus = xmlDoc.SelectSingleNode(xPathStatus, ns).InnerText;
+            return strStatus;
         }
 
         public static void encrypt()
